@@ -1,6 +1,5 @@
 using iTextSharp.text;
 using iTextSharp.text.pdf;
-using iTextSharp.xmp;
 using iTextSharpUtils.LorririaCustom;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Parameters;
@@ -60,7 +59,7 @@ namespace iTextSharpUtils
             if (str != null)
                 pkcs7.SignDate = PdfDate.Decode(str.ToString());
 
-            PdfObject obj = PdfReader.GetPdfObject(v.Get(PdfName.NAME));
+            PdfObject obj = PdfReader.GetPdfObject(v.Get(PdfName.Name));
             if (obj != null)
             {
                 if (obj.IsString())
