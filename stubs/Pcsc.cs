@@ -4,7 +4,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
-using PCSC.Monitoring;
 
 namespace PCSC
 {
@@ -17,77 +16,66 @@ namespace PCSC
         AtrMatch = 0x40, Exclusive = 0x80, InUse = 0x100, Mute = 0x200, Unpowered = 0x400
     }
 
-    public interface IContextFactory
-    {
-        ISCardContext Establish(SCardScope scope);
-    }
+    public interface IContextFactory { ISCardContext Establish(SCardScope scope); }
 
-    public interface ISCardContext : IDisposable
-    {
-        string[] GetReaders();
-    }
+    public interface ISCardContext : IDisposable { string[] GetReaders(); }
 
     public class ContextFactory : IContextFactory
     {
-        public static IContextFactory Instance { get; } = new ContextFactory();
+        public static readonly IContextFactory Instance = new ContextFactory();
 
         public ISCardContext Establish(SCardScope scope) => new SCardContext(scope);
     }
 
     public class MonitorFactory
     {
-        public static MonitorFactory Instance { get; } = new MonitorFactory();
+        public static readonly MonitorFactory Instance = new MonitorFactory();
 
-        public ISCardMonitor Create(SCardScope scope) => new SCardMonitor(new SCardContext(scope));
+        public Monitoring.ISCardMonitor Create(SCardScope scope) => new Monitoring.SCardMonitor(new SCardContext(scope));
     }
 
+    // LONG, DWORD and SCARDCONTEXT are C longs in pcsc-lite: they pass as IntPtr.
     internal class SCardContext : ISCardContext
     {
+        internal const long Timeout = 0x8010000A, NoReadersAvailable = 0x8010002E;
+        const string Library = "libpcsclite.so.1";
         internal readonly IntPtr Handle;
 
-        public SCardContext(SCardScope scope) =>
-            Native.Check((long)Native.SCardEstablishContext((IntPtr)scope, IntPtr.Zero, IntPtr.Zero, out Handle));
+        public SCardContext(SCardScope scope) => Check((long)SCardEstablishContext((IntPtr)scope, IntPtr.Zero, IntPtr.Zero, out Handle));
 
         public string[] GetReaders()
         {
             IntPtr length = IntPtr.Zero;
-            long rc = (long)Native.SCardListReaders(Handle, IntPtr.Zero, null, ref length);
+            long rc = (long)SCardListReaders(Handle, IntPtr.Zero, null, ref length);
             byte[] names = new byte[(long)length];
             if (rc == 0)
-                rc = (long)Native.SCardListReaders(Handle, IntPtr.Zero, names, ref length);
-            if (rc == Native.NoReadersAvailable)
+                rc = (long)SCardListReaders(Handle, IntPtr.Zero, names, ref length);
+            if (rc == NoReadersAvailable)
                 return new string[0];
-            Native.Check(rc);
+            Check(rc);
             return Encoding.UTF8.GetString(names).Split(new[] { '\0' }, StringSplitOptions.RemoveEmptyEntries);
         }
 
-        public void Dispose() => Native.SCardReleaseContext(Handle);
-    }
+        public void Dispose() => SCardReleaseContext(Handle);
 
-    // LONG and DWORD are C longs in pcsc-lite, so they pass as IntPtr.
-    internal static class Native
-    {
-        public const long Timeout = 0x8010000A, NoReadersAvailable = 0x8010002E;
-        const string Library = "libpcsclite.so.1";
-
-        public struct ReaderState
-        {
-            [MarshalAs(UnmanagedType.LPStr)] public string Reader;
-            public IntPtr UserData, CurrentState, EventState, AtrLength;
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 33)] public byte[] Atr;
-        }
-
-        public static void Check(long rc)
+        private static void Check(long rc)
         {
             if (rc != 0)
                 throw new InvalidOperationException($"PC/SC error 0x{rc:X8}");
         }
 
-        [DllImport(Library)] public static extern IntPtr SCardEstablishContext(IntPtr scope, IntPtr reserved1, IntPtr reserved2, out IntPtr context);
-        [DllImport(Library)] public static extern IntPtr SCardReleaseContext(IntPtr context);
-        [DllImport(Library)] public static extern IntPtr SCardListReaders(IntPtr context, IntPtr groups, byte[] readers, ref IntPtr length);
-        [DllImport(Library)] public static extern IntPtr SCardGetStatusChange(IntPtr context, IntPtr timeout, [In, Out] ReaderState[] states, IntPtr count);
-        [DllImport(Library)] public static extern IntPtr SCardCancel(IntPtr context);
+        internal struct ReaderState
+        {
+            public string Reader;
+            public IntPtr UserData, CurrentState, EventState, AtrLength;
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 33)] public byte[] Atr;
+        }
+
+        [DllImport(Library)] static extern IntPtr SCardEstablishContext(IntPtr scope, IntPtr reserved1, IntPtr reserved2, out IntPtr context);
+        [DllImport(Library)] static extern IntPtr SCardReleaseContext(IntPtr context);
+        [DllImport(Library)] static extern IntPtr SCardListReaders(IntPtr context, IntPtr groups, byte[] readers, ref IntPtr length);
+        [DllImport(Library)] internal static extern IntPtr SCardGetStatusChange(IntPtr context, IntPtr timeout, [In, Out] ReaderState[] states, IntPtr count);
+        [DllImport(Library)] internal static extern IntPtr SCardCancel(IntPtr context);
     }
 }
 
@@ -95,8 +83,8 @@ namespace PCSC.Monitoring
 {
     public class MonitorEventArgs : EventArgs
     {
-        public string ReaderName { get; set; }
-        public SCRState NewState { get; set; }
+        public string ReaderName;
+        public SCRState NewState;
     }
 
     public interface ISCardMonitor
@@ -117,17 +105,17 @@ namespace PCSC.Monitoring
         public void Cancel()
         {
             cancelled = true;
-            Native.SCardCancel(context.Handle);
+            SCardContext.SCardCancel(context.Handle);
         }
 
         // Waits a second at a time, so that a cancel that comes between two waits still ends the thread.
         private void Watch(string[] readerNames)
         {
-            var states = readerNames.Select(name => new Native.ReaderState { Reader = name }).ToArray();
+            var states = readerNames.Select(name => new SCardContext.ReaderState { Reader = name }).ToArray();
             for (bool initialized = false; !cancelled && states.Length > 0; initialized = true)
             {
-                long rc = (long)Native.SCardGetStatusChange(context.Handle, (IntPtr)1000, states, (IntPtr)states.Length);
-                if (rc == Native.Timeout)
+                long rc = (long)SCardContext.SCardGetStatusChange(context.Handle, (IntPtr)1000, states, (IntPtr)states.Length);
+                if (rc == SCardContext.Timeout)
                     continue;
                 if (rc != 0 || cancelled)
                     break;

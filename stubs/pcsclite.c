@@ -1,16 +1,12 @@
-/* Stand-in for the PC/SC service and its readers (libpcsclite.so.1, pcsc-lite's ABI), for tests: the readers are read
-   at each call from the file named by PCSC_READERS, a line each, "NAME" empty or "NAME<TAB>card" holding a card. */
+/* Stand-in for the PC/SC service and its readers (libpcsclite.so.1, pcsc-lite's ABI), for tests: each call reads the
+   readers from the file named by PCSC_READERS, a line each, "NAME" empty or "NAME<TAB>card" holding a card. */
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
 #include <unistd.h>
 
-typedef struct {
-    const char *szReader;
-    void *pvUserData;
-    unsigned long dwCurrentState, dwEventState, cbAtr;
-    unsigned char rgbAtr[33];
-} SCARD_READERSTATE;
+typedef struct { const char *szReader; void *pvUserData; unsigned long dwCurrentState, dwEventState, cbAtr;
+    unsigned char rgbAtr[33]; } SCARD_READERSTATE;
 
 static volatile int cancelled[256];
 static long contexts;
@@ -18,20 +14,18 @@ static long contexts;
 static int load(char names[16][256], int cards[16])
 {
     FILE *file = getenv("PCSC_READERS") ? fopen(getenv("PCSC_READERS"), "r") : NULL;
-    char line[256];
     int count = 0;
-    while (file && count < 16 && fgets(line, sizeof line, file)) {
-        cards[count] = strstr(line, "\tcard") != NULL;
-        line[strcspn(line, "\t\r\n")] = 0;
-        if (line[0])
-            strcpy(names[count++], line);
+    while (file && count < 16 && fgets(names[count], 256, file)) {
+        cards[count] = strstr(names[count], "\tcard") != NULL;
+        names[count][strcspn(names[count], "\t\r\n")] = 0;
+        count += names[count][0] != 0;
     }
     if (file)
         fclose(file);
     return count;
 }
 
-long SCardEstablishContext(unsigned long scope, const void *reserved1, const void *reserved2, long *context)
+long SCardEstablishContext(unsigned long scope, const void *r1, const void *r2, long *context)
 {
     *context = __sync_add_and_fetch(&contexts, 1);
     return 0;
@@ -73,8 +67,8 @@ long SCardGetStatusChange(long context, unsigned long timeout, SCARD_READERSTATE
             unsigned long state = 4; /* unknown */
             for (int j = 0; j < found; j++)
                 if (strcmp(names[j], states[i].szReader) == 0)
-                    state = cards[j] ? 0x20 : 0x10; /* present : empty */
-            int differs = state != (states[i].dwCurrentState & 0xFFFD); /* changed bit and event count left out */
+                    state = cards[j] ? 0x20 : 0x10; /* present or empty */
+            int differs = state != (states[i].dwCurrentState & 0xFFFD); /* leaves out changed and the event count */
             states[i].dwEventState = differs ? state | 2 : state;
             changed |= differs;
         }

@@ -6,32 +6,27 @@ using System.Threading;
 using Xunit;
 using static iTextSharpUtils.ApiCcHelper;
 
-// The monitor's state is static: these tests run one after another (xunit.runner.json turns parallelization off).
+// The monitor's state is static: xunit.runner.json runs these tests one after another.
 public class ApiCcHelperTests : IDisposable
 {
-    private readonly string readers = Path.GetTempFileName();
+    private readonly string readers = Path.Combine(Path.GetTempPath(), "pcsc-readers");
     private readonly ConcurrentQueue<string> events = new ConcurrentQueue<string>();
 
     public ApiCcHelperTests() => Environment.SetEnvironmentVariable("PCSC_READERS", readers);
 
-    public void Dispose()
-    {
-        ApiCcHelperPcsc.endMonitor();
-        File.Delete(readers);
-    }
+    public void Dispose() => ApiCcHelperPcsc.endMonitor();
+
+    private Action<string> Record(string what) => name => events.Enqueue(what + name);
 
     private void Start(string readerLines)
     {
         File.WriteAllText(readers, readerLines);
-        ApiCcHelperPcsc.startMonitor(name => events.Enqueue("reader in " + name), name => events.Enqueue("reader out " + name),
-            name => events.Enqueue("card in " + name), name => events.Enqueue("card out " + name),
-            name => events.Enqueue("initialized " + name), (name, state) => events.Enqueue($"status {name} {state}"));
+        ApiCcHelperPcsc.startMonitor(Record("reader in "), Record("reader out "), Record("card in "), Record("card out "),
+            Record("initialized "), (name, state) => events.Enqueue($"status {name} {state}"));
     }
 
-    private void Expect(Func<string, bool> match, string what) =>
-        Assert.True(SpinWait.SpinUntil(() => events.Any(match), 10000), "no event: " + what);
-
-    private void Expect(string expected) => Expect(e => e == expected, expected);
+    private void Expect(string expected) =>
+        Assert.True(SpinWait.SpinUntil(() => events.Any(e => e.StartsWith(expected)), 10000), "no event " + expected);
 
     [Fact]
     public void ReportsCardsAndNothingAfterEndMonitor()
@@ -40,7 +35,7 @@ public class ApiCcHelperTests : IDisposable
         Expect("initialized A");
         File.WriteAllText(readers, "A\tcard\n");
         Expect("card in A");
-        Expect(e => e.StartsWith("status A") && e.Contains("Present"), "status A Present");
+        Expect("status A Changed, Present");
         File.WriteAllText(readers, "A\n");
         Expect("card out A");
 
@@ -75,7 +70,7 @@ public class ApiCcHelperTests : IDisposable
     public void SkipsNullCallbacks()
     {
         File.WriteAllText(readers, "A\n");
-        ApiCcHelperPcsc.startMonitor(null, null, null, null, name => events.Enqueue("initialized " + name), null);
+        ApiCcHelperPcsc.startMonitor(null, null, null, null, Record("initialized "), null);
         Expect("initialized A");
         File.WriteAllText(readers, "A\tcard\nB\n");
         Expect("initialized B");

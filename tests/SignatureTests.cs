@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
@@ -20,17 +19,9 @@ using Xunit;
 
 public class SignatureTests
 {
-    private static readonly string tsaUrl = $"http://127.0.0.1:{FreePort()}/";
-    private static readonly HttpListener tsa = TsaServer.Start(tsaUrl);
-
-    internal static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
+    private static readonly string tsaUrl = $"http://127.0.0.1:{new Random().Next(20000, 60000)}/";
+    private static readonly HttpListener tsa = Stubs.TsaServer.Start(tsaUrl);
+    private static readonly DateTime signDate = new DateTime(2026, 12, 1, 10, 0, 0);
 
     private class KeySignature(ICipherParameters key) : IExternalSignature
     {
@@ -45,20 +36,20 @@ public class SignatureTests
         }
     }
 
-    // A one-page PDF signed in field "Signature1", detached PKCS#7 time-stamped by the TSA, or adbe.x509.rsa_sha1.
+    // A one-page PDF signed in field "Signature1": detached PKCS#7 time-stamped by the TSA, or adbe.x509.rsa_sha1.
     private static byte[] SignedPdf(bool detached)
     {
         var keys = new RsaKeyPairGenerator();
         keys.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
         var key = keys.GenerateKeyPair();
-        var certificates = new X509V3CertificateGenerator();
-        certificates.SetSerialNumber(BigInteger.One);
-        certificates.SetIssuerDN(new X509Name("CN=Signer"));
-        certificates.SetSubjectDN(new X509Name("CN=Signer"));
-        certificates.SetNotBefore(DateTime.UtcNow.AddDays(-1));
-        certificates.SetNotAfter(DateTime.UtcNow.AddYears(1));
-        certificates.SetPublicKey(key.Public);
-        var chain = new[] { certificates.Generate(new Asn1SignatureFactory("SHA256WithRSA", key.Private)) };
+        var generator = new X509V1CertificateGenerator();
+        generator.SetSerialNumber(BigInteger.One);
+        generator.SetIssuerDN(new X509Name("CN=Signer"));
+        generator.SetSubjectDN(new X509Name("CN=Signer"));
+        generator.SetNotBefore(signDate);
+        generator.SetNotAfter(signDate.AddYears(1));
+        generator.SetPublicKey(key.Public);
+        var chain = new[] { generator.Generate(new Asn1SignatureFactory("SHA256WithRSA", key.Private)) };
 
         var plain = new MemoryStream();
         var document = new Document();
@@ -71,13 +62,11 @@ public class SignatureTests
         var appearance = stamper.SignatureAppearance;
         appearance.Reason = "Approval";
         appearance.Location = "Lisbon";
-        appearance.SignDate = new DateTime(2026, 12, 1, 10, 0, 0);
+        appearance.SignDate = signDate;
         appearance.SetVisibleSignature(new Rectangle(100, 100, 200, 200), 1, "Signature1");
         if (detached)
-        {
             MakeSignature.SignDetached(appearance, new KeySignature(key.Private), chain, null, null,
                 new CustomTimeTSAClientBouncyCastle(tsaUrl, 10000), 0, CryptoStandard.Cms);
-        }
         else
         {
             appearance.SetCrypto(key.Private, chain, null, PdfSignatureAppearance.SelfSigned);
@@ -99,13 +88,10 @@ public class SignatureTests
         var pkcs7 = Verify(pdf, "Signature1");
         Assert.True(pkcs7.Verify());
         Assert.True(pkcs7.VerifyTimestampImprint());
-        Assert.Equal("Approval", pkcs7.Reason);
-        Assert.Equal("Lisbon", pkcs7.Location);
-        Assert.Equal(new DateTime(2026, 12, 1, 10, 0, 0), pkcs7.SignDate);
+        Assert.Equal(("Approval", "Lisbon", signDate), (pkcs7.Reason, pkcs7.Location, pkcs7.SignDate));
         Assert.Null(Verify(pdf, "NoSuchField"));
 
-        int reason = Encoding.ASCII.GetString(pdf).IndexOf("(Approval)", StringComparison.Ordinal);
-        pdf[reason + 1] = (byte)'B';
+        pdf[Encoding.ASCII.GetString(pdf).IndexOf("(Approval)") + 1] = (byte)'B';
         Assert.False(Verify(pdf, "Signature1").Verify());
     }
 
