@@ -106,8 +106,10 @@ namespace iTextSharpUtils
             }
 
             private static void StopMonitoring() {
-                if (monitor != null)
+                if (monitor != null) {
                     monitor.Cancel();
+                    monitor.Dispose();
+                }
             }
 
             private static void StartReaderCheckTimer(Action<string> onReaderInserted,

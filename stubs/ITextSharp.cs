@@ -27,6 +27,8 @@ namespace iTextSharp.text.pdf.security
     public class TSAClientBouncyCastle : TsaClientBouncyCastle
     {
         protected string tsaURL => TsaUrl;
+        protected string tsaUsername => TsaUsername;
+        protected string tsaPassword => TsaPassword;
 
         public TSAClientBouncyCastle(string url) : base(url) { }
 

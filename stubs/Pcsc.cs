@@ -87,7 +87,7 @@ namespace PCSC.Monitoring
         public SCRState NewState;
     }
 
-    public interface ISCardMonitor
+    public interface ISCardMonitor : IDisposable
     {
         event EventHandler<MonitorEventArgs> CardInserted, CardRemoved, Initialized, StatusChanged;
         void Start(string[] readerNames);
@@ -107,6 +107,8 @@ namespace PCSC.Monitoring
             cancelled = true;
             SCardContext.SCardCancel(context.Handle);
         }
+
+        public void Dispose() => Cancel();
 
         // Waits a second at a time, so that a cancel that comes between two waits still ends the thread.
         private void Watch(string[] readerNames)

@@ -1,4 +1,4 @@
-// Stand-in for a time-stamp authority: serves RFC 3161 over HTTP with a key and self-signed certificate made at start.
+// Stand-in for a time-stamp authority: serves RFC 3161 over HTTP (Basic authentication) with a key and self-signed certificate made at start.
 using System;
 using System.IO;
 using System.Net;
@@ -38,6 +38,7 @@ namespace Stubs
 
             var listener = new HttpListener();
             listener.Prefixes.Add(prefix);
+            listener.AuthenticationSchemes = AuthenticationSchemes.Basic;
             listener.Start();
             new Thread(() =>
             {

@@ -66,7 +66,7 @@ public class SignatureTests
         appearance.SetVisibleSignature(new Rectangle(100, 100, 200, 200), 1, "Signature1");
         if (detached)
             MakeSignature.SignDetached(appearance, new KeySignature(key.Private), chain, null, null,
-                new CustomTimeTSAClientBouncyCastle(tsaUrl, 10000), 0, CryptoStandard.Cms);
+                new CustomTimeTSAClientBouncyCastle(tsaUrl, "signer", "secret", 4096, "SHA-256", 10000), 0, CryptoStandard.Cms);
         else
         {
             appearance.SetCrypto(key.Private, chain, null, PdfSignatureAppearance.SelfSigned);

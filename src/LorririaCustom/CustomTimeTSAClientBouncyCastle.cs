@@ -26,6 +26,8 @@ namespace iTextSharpUtils.LorririaCustom
             request.ContentType = "application/timestamp-query";
             request.ContentLength = requestBytes.Length;
             request.Timeout = timeout;
+            if (!string.IsNullOrEmpty(tsaUsername))
+                request.Headers.Add("Authorization", "Basic " + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(tsaUsername + ":" + tsaPassword)));
 
             // Write the request body to the web request
             using (Stream stream = request.GetRequestStream()) stream.Write(requestBytes, 0, requestBytes.Length);
